@@ -18,7 +18,7 @@ namespace MelvoLix
                 byte[] plaintext = dataToEncrypt;
 
                 // Generate additional entropy
-                byte[] entropy = Encoding.UTF8.GetBytes("<ENCRYPT_ENTROPY_PLACEHOLDER>");
+                byte[] entropy = Encoding.UTF8.GetBytes("<DECRYPT_ENTROPY_PLACEHOLDER>");
 
                 byte[] ciphertext = ProtectedData.Protect(plaintext, entropy,
                 DataProtectionScope.LocalMachine);

@@ -1,0 +1,8 @@
+namespace MelvoLix
+{
+    class UpdateFile
+    {
+        public string Name { get; set; }
+        public string MD5 { get; set; }
+    }
+}

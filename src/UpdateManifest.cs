@@ -1,0 +1,8 @@
+namespace MelvoLix
+{
+    class UpdateManifest
+    {
+        public UpdateFile[] Files { get; set; }
+        public bool ForceRestart { get; set; }
+    }
+}
