@@ -134,6 +134,7 @@ namespace MelvoLix
             // load the manifest
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.Load(webResponse.GetResponseStream());
+            webResponse.Close();
 
             // get a list of all the files to handle
             XmlNodeList xmlList = xmlDocument.GetElementsByTagName(cTagFile);
@@ -213,6 +214,7 @@ namespace MelvoLix
                 HttpWebResponse webResponse = GetWebResponse(_UpdateServiceUserID, Properties.Settings.Default.UpdateServiceRequestMethodFile, true, fileName);
                 Stream stream = webResponse.GetResponseStream();
                 Byte[] fileBytes = GetByteArrayFromStream(stream);
+                webResponse.Close();
 
                 // create file
                 downloadFile = _UpdateServicePath + "\\" + fileName + _UpdateServiceFileExtension;

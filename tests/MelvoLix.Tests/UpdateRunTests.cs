@@ -1,0 +1,118 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+namespace MelvoLix.Tests
+{
+    // Runs MelvoLix.exe against the stand-ins in stubs/, set up as the README's start does.
+    // One class: the runs share the port, the registry key and the service file.
+    public class UpdateRunTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "melvolix-" + Guid.NewGuid().ToString("N"));
+        private readonly string _serviceFile = Path.Combine(Path.GetTempPath(), "SmartAgent");
+        private Process _server;
+        private Process _gui;
+        private string _output;
+
+        private string Install(string name) => Path.Combine(_root, "install", name);
+
+        private string Served(string name) => Path.Combine(_root, "server", "user42", name);
+
+        private static void Write(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+        }
+
+        private static Process Start(string exe, string arguments, string workingDirectory)
+        {
+            string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe);
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exePath + "\" " + arguments);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.WorkingDirectory = workingDirectory;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        private int RunUpdate(string user, string restart)
+        {
+            _server = Start("UpdateServer.exe", "\"" + Path.Combine(_root, "server") + "\" http://localhost:8750/update/ " + restart, _root);
+            _server.StandardOutput.ReadLine();
+            Start("Agent.exe", "\"" + Path.Combine(_root, "install") + "\" " + user, _root).WaitForExit();
+            File.Copy("/bin/sleep", Path.Combine(_root, "SmartAgentGUI"));
+            _gui = Process.Start(Path.Combine(_root, "SmartAgentGUI"), "600");
+
+            Directory.CreateDirectory(Path.Combine(_root, "elsewhere"));
+            Process updater = Start("MelvoLix.exe", "/nodelay /debug", Path.Combine(_root, "elsewhere"));
+            _output = updater.StandardOutput.ReadToEnd();
+            updater.WaitForExit();
+            return updater.ExitCode;
+        }
+
+        [Fact]
+        public void FullUpdateReplacesChangedAndMissingFilesAndRestartsTheService()
+        {
+            Write(Served("changed.dll"), "server changed");
+            Write(Served("same.dll"), "same");
+            Write(Served("missing.dll"), "server missing");
+            Write(Served("missing.exe"), "server missing exe"); // a third download: each response must be closed
+            Write(Install("changed.dll"), "local changed");
+            Write(Install("same.dll"), "same");
+            DateTime sameWritten = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(Install("same.dll"), sameWritten);
+
+            Assert.Equal(0, RunUpdate("user42", "no"));
+
+            Assert.Contains("/nodelay on", _output);
+            Assert.Equal("server changed", File.ReadAllText(Install("changed.dll")));
+            Assert.Equal("server missing", File.ReadAllText(Install("missing.dll")));
+            Assert.Equal("server missing exe", File.ReadAllText(Install("missing.exe")));
+            Assert.Equal(sameWritten, File.GetLastWriteTimeUtc(Install("same.dll")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(_root, "install"), "*.download"));
+            Assert.True(_gui.WaitForExit(5000));
+            Assert.Equal(new[] { "Stopped", "Running" }, File.ReadAllLines(_serviceFile));
+        }
+
+        [Fact]
+        public void NothingToDownloadWithRestartLeavesFilesAndGuiAndRestartsTheService()
+        {
+            Write(Served("same.dll"), "same");
+            Write(Install("same.dll"), "same");
+            DateTime sameWritten = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(Install("same.dll"), sameWritten);
+
+            Assert.Equal(0, RunUpdate("user42", "yes"));
+
+            Assert.Equal(sameWritten, File.GetLastWriteTimeUtc(Install("same.dll")));
+            Assert.False(_gui.HasExited);
+            Assert.Equal(new[] { "Stopped", "Running" }, File.ReadAllLines(_serviceFile));
+        }
+
+        [Fact]
+        public void UnknownUserGetsAnEmptyManifestAndNothingChanges()
+        {
+            Write(Served("changed.dll"), "server changed");
+            Write(Install("changed.dll"), "local changed");
+
+            Assert.Equal(0, RunUpdate("stranger", "no"));
+
+            Assert.Equal("local changed", File.ReadAllText(Install("changed.dll")));
+            Assert.False(_gui.HasExited);
+            Assert.False(File.Exists(_serviceFile));
+        }
+
+        public void Dispose()
+        {
+            foreach (Process process in new[] { _server, _gui })
+            {
+                if (process != null && !process.HasExited) { process.Kill(); }
+            }
+            Registry.LocalMachine.DeleteSubKeyTree("Software\\JaldaZaSMARTUpdater", false);
+            File.Delete(_serviceFile);
+            Directory.Delete(_root, true);
+        }
+    }
+}
