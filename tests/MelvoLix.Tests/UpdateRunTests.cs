@@ -20,10 +20,20 @@ namespace MelvoLix.Tests
 
         private string Served(string name) => Path.Combine(_root, "server", "user42", name);
 
+        private static readonly DateTime Untouched = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
         private static void Write(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
+        }
+
+        // the same file on the server and in the install, written long ago so that a rewrite shows
+        private void WriteSame(string name)
+        {
+            Write(Served(name), "same");
+            Write(Install(name), "same");
+            File.SetLastWriteTimeUtc(Install(name), Untouched);
         }
 
         private static Process Start(string exe, string arguments, string workingDirectory)
@@ -56,13 +66,10 @@ namespace MelvoLix.Tests
         public void FullUpdateReplacesChangedAndMissingFilesAndRestartsTheService()
         {
             Write(Served("changed.dll"), "server changed");
-            Write(Served("same.dll"), "same");
             Write(Served("missing.dll"), "server missing");
             Write(Served("missing.exe"), "server missing exe"); // a third download: each response must be closed
             Write(Install("changed.dll"), "local changed");
-            Write(Install("same.dll"), "same");
-            DateTime sameWritten = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            File.SetLastWriteTimeUtc(Install("same.dll"), sameWritten);
+            WriteSame("same.dll");
 
             Assert.Equal(0, RunUpdate("user42", "no"));
 
@@ -70,7 +77,7 @@ namespace MelvoLix.Tests
             Assert.Equal("server changed", File.ReadAllText(Install("changed.dll")));
             Assert.Equal("server missing", File.ReadAllText(Install("missing.dll")));
             Assert.Equal("server missing exe", File.ReadAllText(Install("missing.exe")));
-            Assert.Equal(sameWritten, File.GetLastWriteTimeUtc(Install("same.dll")));
+            Assert.Equal(Untouched, File.GetLastWriteTimeUtc(Install("same.dll")));
             Assert.Empty(Directory.GetFiles(Path.Combine(_root, "install"), "*.download"));
             Assert.True(_gui.WaitForExit(5000));
             Assert.Equal(new[] { "Stopped", "Running" }, File.ReadAllLines(_serviceFile));
@@ -79,14 +86,11 @@ namespace MelvoLix.Tests
         [Fact]
         public void NothingToDownloadWithRestartLeavesFilesAndGuiAndRestartsTheService()
         {
-            Write(Served("same.dll"), "same");
-            Write(Install("same.dll"), "same");
-            DateTime sameWritten = new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            File.SetLastWriteTimeUtc(Install("same.dll"), sameWritten);
+            WriteSame("same.dll");
 
             Assert.Equal(0, RunUpdate("user42", "yes"));
 
-            Assert.Equal(sameWritten, File.GetLastWriteTimeUtc(Install("same.dll")));
+            Assert.Equal(Untouched, File.GetLastWriteTimeUtc(Install("same.dll")));
             Assert.False(_gui.HasExited);
             Assert.Equal(new[] { "Stopped", "Running" }, File.ReadAllLines(_serviceFile));
         }
