@@ -183,6 +183,11 @@ namespace MelvoLix
             foreach (UpdateFile updateFile in _UpdateManifest.Files)
             {
                 flag = false;
+                // a name that holds a folder would be written and copied outside the install folder
+                if (updateFile.Name.IndexOfAny(new[] { '\\', '/' }) >= 0)
+                {
+                    GetUpdateLastSteps();
+                }
                 for (int i = 0; i < files.Length; i++)
                 {
                     file = files[i];
@@ -192,13 +197,14 @@ namespace MelvoLix
                         if (GetMD5HashFromFile(file.FullName) != updateFile.MD5)
                         {
                             _UpdateServiceFiles.Add(file.Name);
-                            _UpdateFileDownloaded[file.Name] = _UpdateServiceBooleanValues[0];
+                            _UpdateFileDownloaded[updateFile.Name] = _UpdateServiceBooleanValues[0];
                         }
                     }
                 }
                 if (!flag)
                 {
                     _UpdateServiceFiles.Add(updateFile.Name);
+                    _UpdateFileDownloaded[updateFile.Name] = _UpdateServiceBooleanValues[0];
                 }
             }
 
@@ -286,7 +292,7 @@ namespace MelvoLix
             string stringEncoded;
             byte[] bytes;
             string url = Properties.Settings.Default.UpdateServiceRequestURL;
-            stringEncoded = "user=" + USERNAME + "&method=" + ParameterValue + "&file=" + stringValue;
+            stringEncoded = "user=" + Uri.EscapeDataString(USERNAME) + "&method=" + Uri.EscapeDataString(ParameterValue) + "&file=" + Uri.EscapeDataString(stringValue);
             bytes = System.Text.Encoding.ASCII.GetBytes(stringEncoded);
 
             // build web request objects
@@ -296,6 +302,7 @@ namespace MelvoLix
             webRequest.ContentLength = bytes.Length;
             Stream outs = webRequest.GetRequestStream();
             outs.Write(bytes, 0, bytes.Length);
+            outs.Close();
             return (HttpWebResponse)webRequest.GetResponse();
         }
 
@@ -376,8 +383,12 @@ namespace MelvoLix
 
                 if (name.Contains(include))
                 {
-                    p.Kill();
-                    p.WaitForExit();
+                    try
+                    {
+                        p.Kill();
+                        p.WaitForExit();
+                    }
+                    catch (InvalidOperationException) { } // it has exited already
                 }
             }
         }

@@ -1,5 +1,6 @@
 // Stand-in for the update server: answers the updater's form posts (user, method, file) on an
-// HttpListener. "manifest" lists the files in <folder>/<user> with their MD5; "file" sends one of them.
+// HttpListener. "manifest" sends <folder>/<user>.xml where it is kept, else lists the files in
+// <folder>/<user> with their MD5; "file" sends one of them.
 // Usage: UpdateServer.exe <folder> <url> <restart>
 using System;
 using System.IO;
@@ -25,11 +26,15 @@ namespace MelvoLix
                 HttpListenerContext context = listener.GetContext();
                 string form = new StreamReader(context.Request.InputStream).ReadToEnd();
                 Console.WriteLine(form);
-                var fields = form.Split('&').Select(f => f.Split(new[] { '=' }, 2)).ToDictionary(f => f[0], f => f.Length > 1 ? f[1] : "");
+                var fields = form.Split('&').Select(f => f.Split(new[] { '=' }, 2)).ToDictionary(f => f[0], f => f.Length > 1 ? WebUtility.UrlDecode(f[1]) : "");
                 string userDir = Path.Combine(args[0], fields["user"]);
 
                 byte[] body = new byte[0];
-                if (fields["method"] == "manifest")
+                if (fields["method"] == "manifest" && File.Exists(userDir + ".xml"))
+                {
+                    body = File.ReadAllBytes(userDir + ".xml");
+                }
+                else if (fields["method"] == "manifest")
                 {
                     string[] files = fields["user"] != "" && Directory.Exists(userDir) ? Directory.GetFiles(userDir) : new string[0];
                     XElement manifest = new XElement("manifest",

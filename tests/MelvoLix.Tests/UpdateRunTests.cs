@@ -84,6 +84,20 @@ namespace MelvoLix.Tests
         }
 
         [Fact]
+        public void MissingFileWhoseDownloadFailsItsMD5IsNotInstalled()
+        {
+            Write(Served("missing.dll"), "server missing");
+            Write(Path.Combine(_root, "server", "user42.xml"), // a manifest kept from an older missing.dll
+                "<manifest><file><md5>0123456789abcdef0123456789abcdef</md5><name>missing.dll</name></file><restart>no</restart></manifest>");
+
+            Assert.Equal(0, RunUpdate("user42", "no"));
+
+            Assert.False(File.Exists(Install("missing.dll")));
+            Assert.False(_gui.HasExited);
+            Assert.False(File.Exists(_serviceFile));
+        }
+
+        [Fact]
         public void NothingToDownloadWithRestartLeavesFilesAndGuiAndRestartsTheService()
         {
             WriteSame("same.dll");
