@@ -286,13 +286,13 @@ namespace MelvoLix
             Environment.Exit(0);
         }
 
-        private HttpWebResponse GetWebResponse(string USERNAME, string ParameterValue, bool IsFileRequest, string stringValue)
+        private HttpWebResponse GetWebResponse(string userName, string method, bool isFileRequest, string fileName)
         {
             // build variables
             string stringEncoded;
             byte[] bytes;
             string url = Properties.Settings.Default.UpdateServiceRequestURL;
-            stringEncoded = "user=" + Uri.EscapeDataString(USERNAME) + "&method=" + Uri.EscapeDataString(ParameterValue) + "&file=" + Uri.EscapeDataString(stringValue);
+            stringEncoded = "user=" + Uri.EscapeDataString(userName) + "&method=" + Uri.EscapeDataString(method) + "&file=" + Uri.EscapeDataString(fileName);
             bytes = System.Text.Encoding.ASCII.GetBytes(stringEncoded);
 
             // build web request objects
