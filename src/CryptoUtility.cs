@@ -15,12 +15,10 @@ namespace MelvoLix
         {
             try
             {
-                byte[] plaintext = dataToEncrypt;
-
                 // Generate additional entropy
                 byte[] entropy = Encoding.UTF8.GetBytes("<DECRYPT_ENTROPY_PLACEHOLDER>");
 
-                byte[] ciphertext = ProtectedData.Protect(plaintext, entropy,
+                byte[] ciphertext = ProtectedData.Protect(dataToEncrypt, entropy,
                 DataProtectionScope.LocalMachine);
 
                 return Convert.ToBase64String(ciphertext);

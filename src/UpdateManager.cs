@@ -46,7 +46,6 @@ namespace MelvoLix
                 if (_debug) { Console.WriteLine("/nodelay on"); }
                 delay = 0;
             }
-            DateTime updateStartTime = DateTime.Now.AddSeconds(delay);
             Thread.Sleep(delay * 1000);
         }
 
@@ -94,7 +93,7 @@ namespace MelvoLix
             _UpdateServicePath = Environment.CurrentDirectory;
             if (_debug)
             {
-                Console.WriteLine("Current working directory is " + "{0}", _UpdateServicePath);
+                Console.WriteLine("Current working directory is {0}", _UpdateServicePath);
             }
         }
 
@@ -105,7 +104,7 @@ namespace MelvoLix
             XmlDocument xdoc = new XmlDocument();
             xdoc.Load(filename);
             XmlNodeList nodes = xdoc.GetElementsByTagName(Properties.Settings.Default.UpdateServiceXMLElementJaldazaSection);
-            string parameters = Convert.ToString(nodes[0].Attributes[Properties.Settings.Default.UpdateServiceXMLElementParameters].InnerText);
+            string parameters = nodes[0].Attributes[Properties.Settings.Default.UpdateServiceXMLElementParameters].InnerText;
 
             CryptoUtility cryptoUtility = new CryptoUtility();
             string decrypt = cryptoUtility.DecryptData(parameters);
@@ -293,7 +292,7 @@ namespace MelvoLix
             byte[] bytes;
             string url = Properties.Settings.Default.UpdateServiceRequestURL;
             stringEncoded = "user=" + Uri.EscapeDataString(userName) + "&method=" + Uri.EscapeDataString(method) + "&file=" + Uri.EscapeDataString(fileName);
-            bytes = System.Text.Encoding.ASCII.GetBytes(stringEncoded);
+            bytes = Encoding.ASCII.GetBytes(stringEncoded);
 
             // build web request objects
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
